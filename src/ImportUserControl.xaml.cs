@@ -87,9 +87,7 @@ namespace OutlookPlugin.ImportForm
             {
                 lblSelectedMail.Content = "E-mail Collection: " + selectedMails.Count;
             }
-            // Throws if the registry value is missing, because GetValue then returns null and
-            // ToString is called on it; the subfolder value below is guarded instead.
-            lastNodeRootId = int.Parse(currentKey.GetValue("LastSelectedRootId").ToString());
+            lastNodeRootId = int.Parse(currentKey.GetValue("LastSelectedRootId", 0).ToString());
 
             try
             {
@@ -98,16 +96,6 @@ namespace OutlookPlugin.ImportForm
             catch
             {
                 lastSelectedSubFolder = "";
-            }
-
-            // Expands and selects the node for the last used RootId. The tree is filled
-            // asynchronously, so at this point it may still be empty.
-            foreach (TreeViewItem tvItem in tvResult.Items)
-            {
-                if (FindLastedNode(tvItem))
-                {
-                    tvItem.IsExpanded = true;
-                }
             }
 
             btnClose.Focus();
@@ -372,6 +360,15 @@ namespace OutlookPlugin.ImportForm
             {
                 data = e.Result.ToList<Data>();
                 InsertData();
+
+                // Expands and selects the node for the last used RootId, now that the tree is built.
+                foreach (TreeViewItem tvItem in tvResult.Items)
+                {
+                    if (FindLastedNode(tvItem))
+                    {
+                        tvItem.IsExpanded = true;
+                    }
+                }
             }
             catch
             {
@@ -535,12 +532,9 @@ namespace OutlookPlugin.ImportForm
         {
             string searchText = tbxSearchField.Text;
 
-            if (searchText == tbxSearchFieldJob)
+            if (searchText == tbxSearchFieldJob || searchText == tbxSearchFieldResource)
                 searchText = "";
 
-            // Only the job placeholder is cleared here, so in resource mode an untouched box
-            // filters by the resource placeholder text; callers reach this only when the text is
-            // neither placeholder or after InsertData has decided to use it.
             searchText = searchText.ToLower();
 
             var list = new List<TreeViewItem>();
@@ -800,9 +794,8 @@ namespace OutlookPlugin.ImportForm
             ctl = System.Windows.Forms.Control.FromChildHandle(source.Handle);
 
             currentKey.SetValue("LastSelectedRootId", selectedObject.RootId.ToString());
-            // Throws if no subfolder is selected, because SelectedItem is then null; this happens
-            // before any mail is processed.
-            currentKey.SetValue("LastSelectedSubFolder", ((TreeViewItem)tvSubfolders.SelectedItem).Tag.ToString());
+            // The selected subfolder, or the job's root folder when none is selected.
+            currentKey.SetValue("LastSelectedSubFolder", selectedJobUnc);
 
             MAPIFolder deletedItems = application.ActiveExplorer().Session.GetDefaultFolder(OlDefaultFolders.olFolderDeletedItems);
             
@@ -1025,9 +1018,8 @@ namespace OutlookPlugin.ImportForm
 
         private void imgDeleteAfterImported_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            // This image toggles the closed-jobs box, not the delete-after-import box, and the
-            // reload that clicking the box triggers does not happen here.
-            cbxClosedJobs.IsChecked = !cbxClosedJobs.IsChecked;
+            // The image is the icon beside the delete-after-import box.
+            cbxDeleteAfterImport.IsChecked = !cbxDeleteAfterImport.IsChecked;
         }
 
         private void tvSubfolders_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)

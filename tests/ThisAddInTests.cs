@@ -45,6 +45,23 @@ public class ThisAddInTests
     }
 
     [Fact]
+    public void ImportWithARememberedUserOpensTheImportWindowWithoutLogon()
+    {
+        new Facade().AddDatabase(TestSupport.Server);
+        using (var key = Registry.CurrentUser.CreateSubKey(TestSupport.KeyName))
+        {
+            key.SetValue("UID", "2");
+        }
+        bool logonShown = false;
+        TestSupport.WhenShown("LogonWinForm", form => { logonShown = true; form.Close(); });
+
+        var error = Record.Exception(() => addIn.Import());
+
+        Assert.False(logonShown);
+        Assert.Contains("OutlookPlugin.ImportForm.ImportWinForm", error.Message);
+    }
+
+    [Fact]
     public void ImportStopsWhenNobodyLogsOn()
     {
         new Facade().AddDatabase(TestSupport.Server);

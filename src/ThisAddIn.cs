@@ -33,15 +33,16 @@ namespace OutlookPlugin
         public void Import()
         {
             var facade = new Facade();
-            if (facade.GetDatabaseListe().Count == 0)
+            List<Database> databases = facade.GetDatabaseListe();
+            if (databases.Count == 0)
             {
                 using (var createForm = new DatabaseCreateWinForm(facade.LoadWebService()))
                 {
                     createForm.ShowDialog();
                 }
+                databases = facade.GetDatabaseListe();
             }
 
-            List<Database> databases = facade.GetDatabaseListe();
             if (databases.Count == 0)
             {
                 return;

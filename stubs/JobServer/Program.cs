@@ -29,7 +29,7 @@ public record User(int Id, string Name, string Password);
 
 public record TreeItem(int RootId, int ParentId, int DataType, int ItemId, string Text, bool Closed);
 
-public record MailRecord(int? ResourceId, int? JobId, string Subject, string FileName, int UserId);
+public record MailRecord(int? ResourceId, int? JobId, string Subject, int UserId);
 
 [XmlType(Namespace = "http://tempuri.org/")]
 public class Data
@@ -212,6 +212,6 @@ public class JobService : IService
         string subject, string body, string htmlBody, int attachmentsCount, int reserved1, int reserved2,
         string fileName, string subFolder, string path, int mailFormat, int reserved3, int size)
     {
-        records.Add(new MailRecord(resourceId, jobId, subject, fileName, userId));
+        records.Add(new MailRecord(resourceId, jobId, subject, userId));
     }
 }

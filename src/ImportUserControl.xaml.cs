@@ -348,8 +348,8 @@ namespace OutlookPlugin.ImportForm
         {
             tvResult.Items.Clear();
             currentKey.SetValue("lastUpdated", Util.GetTimestampFromDateTime(DateTime.Now).ToString());
-            // A handler is added on every reload and every retry and is never removed, so after
-            // repeated reloads one completion can run InsertData more than once.
+            // The handler is removed before it is added, so one completion runs InsertData once.
+            wbServices.Outlook2010TreeViewDataCompleted -= wbServices_Outlook2010TreeViewDataCompleted;
             wbServices.Outlook2010TreeViewDataCompleted += new Outlook2010TreeViewDataCompletedEventHandler(wbServices_Outlook2010TreeViewDataCompleted);
             wbServices.Outlook2010TreeViewDataAsync(cbxClosedJobs.IsChecked.Value);
         }
@@ -380,6 +380,7 @@ namespace OutlookPlugin.ImportForm
                 }
                 countDataRecivedError++;
 
+                wbServices.Outlook2010TreeViewDataCompleted -= wbServices_Outlook2010TreeViewDataCompleted;
                 wbServices.Outlook2010TreeViewDataCompleted += new Outlook2010TreeViewDataCompletedEventHandler(wbServices_Outlook2010TreeViewDataCompleted);
                 wbServices.Outlook2010TreeViewDataAsync(cbxClosedJobs.IsChecked.Value);
             }
@@ -799,8 +800,8 @@ namespace OutlookPlugin.ImportForm
 
             MAPIFolder deletedItems = application.ActiveExplorer().Session.GetDefaultFolder(OlDefaultFolders.olFolderDeletedItems);
             
-            // Each mail is handled in its own try block, so a failure on one mail is swallowed and
-            // the loop moves on.
+            // Each mail is handled in its own try block, so a failure on one mail is shown and the
+            // loop moves on.
             foreach (MailItem email in selectedMails)
             {
                 try
@@ -865,7 +866,7 @@ namespace OutlookPlugin.ImportForm
                     }
 
                     // The service answer is expected as "unc|fileName|existsFlag|savedBy"; fewer
-                    // than four parts throws and the mail is skipped silently by the outer catch.
+                    // than four parts throws and the outer catch shows the error.
                     savedToUnc = uncAndReal[0];
                     realFileName = uncAndReal[1];
                     // Any value other than the exact text "False" counts as an existing record.
@@ -967,6 +968,7 @@ namespace OutlookPlugin.ImportForm
                                     else
                                     {
                                         System.Windows.Forms.MessageBox.Show("Could't save the mail");
+                                        return;
                                     }
 
                                     if (cbxDeleteAfterImport.IsChecked.Value)
@@ -990,14 +992,15 @@ namespace OutlookPlugin.ImportForm
                                 return;
                             }
                         }
-                        catch
+                        catch (Exception ex)
                         {
-                            
+                            System.Windows.Forms.MessageBox.Show(ex.Message);
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    System.Windows.Forms.MessageBox.Show(ex.Message);
                 }
             }
 
@@ -1081,8 +1084,9 @@ namespace OutlookPlugin.ImportForm
                     System.Windows.Forms.MessageBox.Show(string.Format("Foldername must not contain {0}{1}", Environment.NewLine, illegalChars));
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                System.Windows.Forms.MessageBox.Show(ex.Message);
             }
         }
 

@@ -117,7 +117,7 @@ namespace OutlookPlugin.ImportForm
         /// </summary>
         /// <param name="tvItem">Node to search through</param>
         /// <remarks>The node with last selected RootId</remarks>
-        private bool FindLastedNode(TreeViewItem tvItem)
+        private bool FindLastSelectedNode(TreeViewItem tvItem)
         {
             // A depth-first search; any node whose Tag is not an int stops the search and returns
             // false.
@@ -137,7 +137,7 @@ namespace OutlookPlugin.ImportForm
                         }
                         else
                         {
-                            if (FindLastedNode(tvi))
+                            if (FindLastSelectedNode(tvi))
                             {
                                 tvi.IsExpanded = true;
                                 return true;
@@ -166,7 +166,7 @@ namespace OutlookPlugin.ImportForm
             {
                 Header = "Reload data",
             };
-            miReload.Click += new RoutedEventHandler(MenuItem_Click_1);
+            miReload.Click += new RoutedEventHandler(miReload_Click);
             menu1.Items.Add(miReload);
 
             CreateDatabaseMenu();
@@ -175,7 +175,7 @@ namespace OutlookPlugin.ImportForm
             {
                 Header = "Log out",
             };
-            miLogOut.Click += new RoutedEventHandler(MenuItem_Click_2);
+            miLogOut.Click += new RoutedEventHandler(miLogOut_Click);
             menu1.Items.Add(miLogOut);
 
             var miAbout = new MenuItem
@@ -216,7 +216,7 @@ namespace OutlookPlugin.ImportForm
             {
                 Header = "Add Database",
             };
-            miAddDatabase.Click += new RoutedEventHandler(MenuItem_Click);
+            miAddDatabase.Click += new RoutedEventHandler(miAddDatabase_Click);
             miDatabase.Items.Add(miAddDatabase);
 
             var miDelDatabase = new MenuItem
@@ -315,7 +315,7 @@ namespace OutlookPlugin.ImportForm
             }
         }
 
-        private void MenuItem_Click(object sender, RoutedEventArgs e)
+        private void miAddDatabase_Click(object sender, RoutedEventArgs e)
         {
             using (DatabaseCreateWinForm selectForm = new DatabaseCreateWinForm(wbServices))
             {
@@ -326,12 +326,12 @@ namespace OutlookPlugin.ImportForm
             CreateMenu();
         }
 
-        private void MenuItem_Click_1(object sender, RoutedEventArgs e)
+        private void miReload_Click(object sender, RoutedEventArgs e)
         {
             ReloadData();
         }
 
-        private void MenuItem_Click_2(object sender, RoutedEventArgs e)
+        private void miLogOut_Click(object sender, RoutedEventArgs e)
         {
             // Using a empty userid that then redirect to logon form
             currentKey.SetValue("UID", "0");
@@ -364,7 +364,7 @@ namespace OutlookPlugin.ImportForm
                 // Expands and selects the node for the last used RootId, now that the tree is built.
                 foreach (TreeViewItem tvItem in tvResult.Items)
                 {
-                    if (FindLastedNode(tvItem))
+                    if (FindLastSelectedNode(tvItem))
                     {
                         tvItem.IsExpanded = true;
                     }
@@ -627,12 +627,12 @@ namespace OutlookPlugin.ImportForm
         }
 
         Folder s;
-        private Thread thrTest;
+        private Thread thrLoadSubfolders;
         /// <summary>
         /// Started on a separate thread, but all of its work is marshalled back to the UI thread
         /// through Dispatcher.Invoke.
         /// </summary>
-        private void testThread()
+        private void LoadSubfolders()
         {
             this.Dispatcher.Invoke(new Action(() =>
                                                 {
@@ -726,8 +726,8 @@ namespace OutlookPlugin.ImportForm
                     };
 
                     tvSubfolders.Items.Add(tvItem);
-                    thrTest = new Thread(testThread);
-                    thrTest.Start(); 
+                    thrLoadSubfolders = new Thread(LoadSubfolders);
+                    thrLoadSubfolders.Start(); 
                 }
                 else
                 {

@@ -45,7 +45,6 @@ namespace OutlookPlugin.ImportForm
         private Style _allExpanded;
         private string selectedJobUnc = "";
         private wbService.Data selectedObject = null;
-        private Dictionary<string, string> tmp = new Dictionary<string, string>();
         private string lastSelectedSubFolder = "";
         private string tbxSearchFieldJob = "<Search by job name or job number>";
         private string tbxSearchFieldResource = "<Search by resource name>";
@@ -56,7 +55,6 @@ namespace OutlookPlugin.ImportForm
         private TreeViewItem selectedSubFolder;
         private TreeViewItem selectedTreeViewItem;
         private TreeViewItem selectedTreeViewItemToSelect;
-        Data selectedItem;
         #endregion
 
         public ImportUserControl(Service wbServices, Selection selectedMails, Application application)
@@ -103,7 +101,7 @@ namespace OutlookPlugin.ImportForm
 
         void ImportUserControl_Loaded(object sender, RoutedEventArgs e)
         {
-            HwndSource hwndSource = (HwndSource.FromVisual((Visual)this)) as HwndSource;
+            HwndSource hwndSource = HwndSource.FromVisual(this) as HwndSource;
             HwndTarget hwndTarget = hwndSource.CompositionTarget;
             // Forces software rendering for this WPF content hosted in a Windows Forms window.
             hwndTarget.RenderMode = RenderMode.SoftwareOnly;
@@ -247,7 +245,7 @@ namespace OutlookPlugin.ImportForm
             // With no databases left, the plugin cannot work, so the host form is closed.
             if (databases.Count == 0)
             {
-                source = HwndSource.FromVisual((Visual)(sender as MenuItem)) as HwndSource;
+                source = HwndSource.FromVisual(sender as MenuItem) as HwndSource;
                 ctl = System.Windows.Forms.Control.FromChildHandle(source.Handle);
                 ctl.FindForm().Close();
             }
@@ -293,14 +291,14 @@ namespace OutlookPlugin.ImportForm
 
                     if (userId == 0)
                     {
-                        source = HwndSource.FromVisual((Visual)this) as HwndSource;
+                        source = HwndSource.FromVisual(this) as HwndSource;
                         ctl = System.Windows.Forms.Control.FromChildHandle(source.Handle);
                         ctl.FindForm().Close();
                     }
 
                     // The host form is reached through the ElementHost's parent, which is expected
                     // to be an ImportWinForm.
-                    source = HwndSource.FromVisual((Visual)(this as ImportUserControl)) as HwndSource;
+                    source = HwndSource.FromVisual(this) as HwndSource;
                     ctl = System.Windows.Forms.Control.FromChildHandle(source.Handle);
                     var eleHost = ctl as System.Windows.Forms.Integration.ElementHost;
                     (eleHost.Parent as ImportWinForm).UpdateTitle(userId);
@@ -336,7 +334,7 @@ namespace OutlookPlugin.ImportForm
             // Using a empty userid that then redirect to logon form
             currentKey.SetValue("UID", "0");
             currentKey.SetValue("tmpUID", "0");
-            source = HwndSource.FromVisual((Visual)(sender as MenuItem)) as HwndSource;
+            source = HwndSource.FromVisual(sender as MenuItem) as HwndSource;
             ctl = System.Windows.Forms.Control.FromChildHandle(source.Handle);
             ctl.FindForm().Close();
         }
@@ -477,10 +475,6 @@ namespace OutlookPlugin.ImportForm
                                     tvItem.IsExpanded = true;
                                     jobGroupTvi.IsExpanded = true;
 
-                                    // Each match overwrites this field, so it ends up as the last
-                                    // match found.
-                                    selectedItem = job;
-
                                     // The first matching job becomes the item auto-selected after
                                     // the rebuild.
                                     if (selectedTreeViewItemToSelect == null)
@@ -545,7 +539,7 @@ namespace OutlookPlugin.ImportForm
             // InsertData.
             var childData = rbtnResource.IsChecked.Value ?
                 (from r in data
-                 where r.ParentId == rootId && r.DataType != 1 && r.DescrText.ToString().ToLower().Contains(searchText)
+                 where r.ParentId == rootId && r.DataType != 1 && r.DescrText.ToLower().Contains(searchText)
                  orderby r.DescrText
                  select r) : (from r in data
                               where r.ParentId == rootId
@@ -626,7 +620,6 @@ namespace OutlookPlugin.ImportForm
             }
         }
 
-        Folder s;
         private Thread thrLoadSubfolders;
         /// <summary>
         /// Started on a separate thread, but all of its work is marshalled back to the UI thread
@@ -652,7 +645,6 @@ namespace OutlookPlugin.ImportForm
 
                                                             // Recursive function for creating folders
                                                             Folder folder = wbServices.GetSubfolderForFolder(new DirectoryInfo(selectedJobUnc).FullName);
-                                                            s = folder;
                                                             foreach (Folder f in folder.subFolder)
                                                             {
                                                                 if (AddFolderToSubTreeView(f, tvItem))
@@ -755,7 +747,7 @@ namespace OutlookPlugin.ImportForm
                                           Tag = folder.fullname,
                                           Style = openFolderIcon,
                                           IsExpanded = false,
-                                          IsSelected = (lastSelectedSubFolder == folder.fullname) ? true : false
+                                          IsSelected = lastSelectedSubFolder == folder.fullname
                                       };
 
             tvi.Items.Add(tvItem);
@@ -791,7 +783,7 @@ namespace OutlookPlugin.ImportForm
                 return;
             }
 
-            source = HwndSource.FromVisual((Visual)(sender as Button)) as HwndSource;
+            source = HwndSource.FromVisual(sender as Button) as HwndSource;
             ctl = System.Windows.Forms.Control.FromChildHandle(source.Handle);
 
             currentKey.SetValue("LastSelectedRootId", selectedObject.RootId.ToString());
@@ -870,7 +862,7 @@ namespace OutlookPlugin.ImportForm
                     savedToUnc = uncAndReal[0];
                     realFileName = uncAndReal[1];
                     // Any value other than the exact text "False" counts as an existing record.
-                    fileExistedInDB = uncAndReal[2] == "False" ? false : true;
+                    fileExistedInDB = uncAndReal[2] != "False";
                     savedBy = uncAndReal[3];
 
                     if (fileExistedInDB)
@@ -921,7 +913,7 @@ namespace OutlookPlugin.ImportForm
                                     // written to the Templates folder, read back as Base64 for the
                                     // web service, and then deleted.
                                     string outlookTempPath = string.Format(@"{0}\{1}", System.Environment.GetFolderPath(System.Environment.SpecialFolder.Templates), realFileName);
-                                    ((_MailItem)email).SaveAs(outlookTempPath, format);
+                                    email.SaveAs(outlookTempPath, format);
                                     string base64String = Util.FileToBase64String(outlookTempPath);
                                     File.Delete(outlookTempPath);
                                     
@@ -1009,7 +1001,7 @@ namespace OutlookPlugin.ImportForm
 
         private void btnClose_Click(object sender, RoutedEventArgs e)
         {
-            source = HwndSource.FromVisual((Visual)(sender as Button)) as HwndSource;
+            source = HwndSource.FromVisual(sender as Button) as HwndSource;
             ctl = System.Windows.Forms.Control.FromChildHandle(source.Handle);
             ctl.FindForm().Close();
         }

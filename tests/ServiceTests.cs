@@ -54,7 +54,7 @@ public class ServiceTests
         Assert.True(service.FreeSpaceOnPath((ulong)mail.Size, answer[0]));
         Assert.True(service.WriteAccessOnPath(answer[0]));
         string tempPath = Path.GetTempFileName();
-        ((_MailItem)mail).SaveAs(tempPath, OlSaveAsType.olMHTML);
+        mail.SaveAs(tempPath, OlSaveAsType.olMHTML);
         Assert.True(service.SaveMail(Util.FileToBase64String(tempPath), string.Format(@"{0}\{1}", answer[0], answer[1])));
         service.Outlook2010SaveEmailRecordToDatabase(null, 1003, "", mail.SenderName, "", "", "", DateTime.Now, mail.Subject, "", mail.HTMLBody,
             0, 0, 0, answer[1], subFolder, answer[0], 3, 0, mail.Size);

@@ -84,12 +84,7 @@ namespace Microsoft.Office.Interop.Outlook
         }
     }
 
-    public interface _MailItem
-    {
-        void SaveAs(string Path, object Type);
-    }
-
-    public class MailItem : _MailItem
+    public class MailItem
     {
         public string Subject { get; set; }
         public string SenderName { get; set; }
